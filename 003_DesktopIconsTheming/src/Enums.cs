@@ -1,0 +1,107 @@
+namespace DesktopIcons.Theming;
+
+/// <summary>
+/// Values 0 to 16 follow the order of WindowsLook.CursorNames, which is also the order of a
+/// scheme's comma list.
+/// </summary>
+public enum CursorRole
+{
+    Arrow = 0,
+    Help = 1,
+    AppStarting = 2,
+    Wait = 3,
+    Crosshair = 4,
+    IBeam = 5,
+    NWPen = 6,
+    No = 7,
+    SizeNS = 8,
+    SizeWE = 9,
+    SizeNWSE = 10,
+    SizeNESW = 11,
+    SizeAll = 12,
+    UpArrow = 13,
+    Hand = 14,
+    Pin = 15,
+    Person = 16,
+}
+
+public enum GlyphInk
+{
+    Palette = 0,
+    Contrast = 1,
+    Glow = 2,
+}
+
+public enum IconAction
+{
+    PackGlyph = 0,
+    Restyle = 1,
+    FolderGlyph = 2,
+    Skip = 3,
+}
+
+public enum ItemKind
+{
+    Shortcut = 0,
+    WebShortcut = 1,
+    Folder = 2,
+    SystemItem = 3,
+    File = 4,
+}
+
+public enum LineColor
+{
+    Ink = 0,
+    Shade = 1,
+    Light = 2,
+    Glow = 3,
+}
+
+public enum ShadowKind
+{
+    None = 0,
+    Soft = 1,
+    Hard = 2,
+}
+
+/// <summary>
+/// FromThemeFile matches these names case-insensitively, so renaming a member changes which theme
+/// files parse.
+/// </summary>
+public enum ThemeMode
+{
+    Light = 0,
+    Dark = 1,
+}
+
+public enum ThemeStyle
+{
+    Classic = 0,
+    Neon = 1,
+    Pixel = 2,
+    Punk = 3,
+}
+
+public enum TileFill
+{
+    Gradient = 0,
+    Flat = 1,
+    Glass = 2,
+}
+
+public enum TileShape
+{
+    Rounded = 0,
+    Circle = 1,
+    Square = 2,
+    Chamfer = 3,
+    None = 4,
+}
+
+public enum TileTexture
+{
+    None = 0,
+    Halftone = 1,
+    Scanlines = 2,
+    Stripes = 3,
+}

@@ -1,0 +1,11 @@
+namespace DesktopIcons.Vision;
+
+/// <summary>One weight file of a model, in its Hugging Face repository.</summary>
+public sealed record ModelFile(string Repo, string Path, long Size, string? Sha256 = null)
+{
+    public string FileName => System.IO.Path.GetFileName(Path);
+    /// <summary>
+    /// Always resolves from the repository's main branch.
+    /// </summary>
+    public Uri Url => new($"https://huggingface.co/{Repo}/resolve/main/{Path}");
+}
