@@ -1,4 +1,3 @@
-using DesktopIcons.Core.Layout;
 namespace DesktopIcons.Analysis;
 /// <summary>
 /// Per-call analysis settings: the vision models, the progress callback, and

@@ -15,7 +15,7 @@ public static class LayoutPlanner
 
         // A declared layout style supplies its own anchors instead of the ones
         // traced in the scene.
-        bool declared = o.Style != LayoutStyle.Anthropomorphism;
+        bool declared = o.Style != LayoutStyle.Auto;
         var anchors = (declared ? LayoutStyles.Build(scene, o.Style, icons.Count) : scene.Anchors)
             .Where(a => o.UseAnchors && !o.Excluded.Contains(a.Id)).ToList();
 

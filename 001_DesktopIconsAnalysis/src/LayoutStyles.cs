@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OpenCvSharp;
-using DesktopIcons.Core.Scenes;
 
 namespace DesktopIcons.Analysis;
 

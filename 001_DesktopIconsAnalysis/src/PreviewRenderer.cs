@@ -39,7 +39,7 @@ public static class PreviewRenderer
         Mat img = scene.ScreenImage.Clone();
         // Free scatter has no chosen paths, so every scene anchor is shown; other styles show only
         // the plan's paths.
-        DrawAnchors(img, plan.Style == LayoutStyle.FreeScatter ? scene.Anchors : plan.Paths, labels: false, thickness: 1);
+        DrawAnchors(img, plan.Style == LayoutStyle.Auto ? scene.Anchors : plan.Paths, labels: false, thickness: 1);
         DrawSubject(img, scene, 1);
         IconMetrics m = scene.Metrics;
         foreach (Placement p in plan.Placements)
@@ -56,11 +56,11 @@ public static class PreviewRenderer
             string label = Ascii(p.Icon.Name);
             // Names over 13 characters become 12 characters plus "~", so at most 13.
             if (label.Length > 13) label = label[..12] + "~";
-            Size ts = Cv2.GetTextSize(label, HersheyFonts.Simplex, 0.38, 1, out _);
+            Size ts = Cv2.GetTextSize(label, HersheyFonts.HersheySimplex, 0.38, 1, out _);
             Point o = new((int)(p.Center.X - ts.Width / 2f), iconRect.Bottom + 16);
             // A thicker black copy offset by one pixel is drawn first as a shadow.
-            Cv2.PutText(img, label, o + new Point(1, 1), HersheyFonts.Simplex, 0.38, Scalar.Black, 2, LineTypes.AntiAlias);
-            Cv2.PutText(img, label, o, HersheyFonts.Simplex, 0.38, Scalar.White, 1, LineTypes.AntiAlias);
+            Cv2.PutText(img, label, o + new Point(1, 1), HersheyFonts.HersheySimplex, 0.38, Scalar.Black, 2, LineTypes.AntiAlias);
+            Cv2.PutText(img, label, o, HersheyFonts.HersheySimplex, 0.38, Scalar.White, 1, LineTypes.AntiAlias);
         }
         if (plan.Unplaced.Count > 0)
             Banner(img, $"{plan.Unplaced.Count} icons did not fit", new Point(20, img.Height - 20));
@@ -91,8 +91,8 @@ public static class PreviewRenderer
 
     private static void Banner(Mat img, string text, Point org, Scalar? colour = null)
     {
-        Cv2.PutText(img, text, org + new Point(1, 1), HersheyFonts.Simplex, 0.6, Scalar.Black, 3, LineTypes.AntiAlias);
-        Cv2.PutText(img, text, org, HersheyFonts.Simplex, 0.6, colour ?? Scalar.White, 1, LineTypes.AntiAlias);
+        Cv2.PutText(img, text, org + new Point(1, 1), HersheyFonts.HersheySimplex, 0.6, Scalar.Black, 3, LineTypes.AntiAlias);
+        Cv2.PutText(img, text, org, HersheyFonts.HersheySimplex, 0.6, colour ?? Scalar.White, 1, LineTypes.AntiAlias);
     }
 
     private static Rect ToRect(Rect2f r) => new((int)r.X, (int)r.Y, (int)r.Width, (int)r.Height);
