@@ -146,7 +146,7 @@ public partial class MainWindow : Window
     {
         if (!GalleryLayer.IsVisible) return;
         // It collapses only once the fade ends, so it stays visible while fading.
-        Motion.To(GalleryLayer, OpacityProperty, 0, 180, onDone: () => GalleryLayer.Visibility = Visibility.Collapsed);
+        Motion.To(GalleryLayer, OpacityProperty, 0, 180, done: () => GalleryLayer.Visibility = Visibility.Collapsed);
     }
 
     // The tabs, one per kind of subject, then that kind's own names.

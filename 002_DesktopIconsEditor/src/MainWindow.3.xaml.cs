@@ -131,7 +131,7 @@ namespace DesktopIcons.Editor
                 Motion.Set(IconLayer, OpacityProperty, 0);
                 await BuildIconsAsync(icons, desktop.Metrics);
                 PlaceCurrentIcons(animate: false);
-                Motion.Fade(IconLayer, 1, 450, delay: 100);
+                Motion.Fade(IconLayer, 1, 450, delayMs: 100);
 
                 ShowCurrent.IsChecked = true;
                 Hint.Text = "Your desktop as it is now";
@@ -175,15 +175,15 @@ namespace DesktopIcons.Editor
                 // The card starts 18 units low and rises as it fades in, both after the same
                 // GalleryCardMin delay.
                 Motion.Set(lift, System.Windows.Media.TranslateTransform.YProperty, 18);
-                Motion.To(lift, System.Windows.Media.TranslateTransform.YProperty, 0, 500, delay: GalleryCardMin, ease: Motion.Pop);
+                Motion.To(lift, System.Windows.Media.TranslateTransform.YProperty, 0, 500, delayMs: GalleryCardMin, ease: Motion.Pop);
                 Motion.Set(IntroCard, OpacityProperty, 0);
-                Motion.Fade(IntroCard, 1, 350, delay: GalleryCardMin);
+                Motion.Fade(IntroCard, 1, 350, delayMs: GalleryCardMin);
             }
             else if (IntroCard.Visibility == Visibility.Visible)
             {
                 // The card collapses only once the fade has finished, so it stays visible while
                 // fading.
-                Motion.To(IntroCard, OpacityProperty, 0, 200, onDone: () => { IntroCard.Visibility = Visibility.Collapsed; });
+                Motion.To(IntroCard, OpacityProperty, 0, 200, done: () => { IntroCard.Visibility = Visibility.Collapsed; });
             }
             // Re-evaluated on both show and hide, so the start card tracks the analysis and
             // settings either way.

@@ -53,14 +53,6 @@ public partial class MainWindow : Window
     private readonly List<StageRow> _stages = new();
     private readonly DispatcherTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(3.5) };
 
-    private sealed class GalleryCard
-    {
-        public Border Card { get; init; } = null!;
-        public Border Thumb { get; init; } = null!;
-        public GalleryWallpaper Wallpaper { get; init; } = null!;
-        public FitVerdict? Verdict { get; set; }
-    }
-
     private sealed record TourStop(Func<FrameworkElement?> Target, string Title, string Text);
 
     public MainWindow()
@@ -147,51 +139,11 @@ public partial class MainWindow : Window
             };
             // IsChecked is set in the initializer before this handler is attached, so the starting
             // selection does not trigger a re-plan.
-            segment.Checked += async (_, _) => await ChangeStyleAsync(style);
+            segment.Checked += async (_, _) => await ApplyLayoutStyleAsync(style);
             StylePicker.Children.Add(segment);
         }
 
         StyleNote.Text = LayoutStyles.Describe(_style);
-    }
-
-    /// <summary>Re-plans the layout in the chosen shape and redraws it.</summary>
-    private async Task ChangeStyleAsync(LayoutStyle style)
-    {
-        if (_scene == null || _style == style)
-            return;
-
-        // Kept so that a failed plan restores both the style and its note.
-        LayoutStyle previous = _style;
-        _style = style;
-        StyleNote.Text = LayoutStyles.Describe(style);
-
-        if (style == LayoutStyle.Auto)
-        {
-            // Back down the ladder to the deepest method actually used.
-            _plan!.Step = _plan.Paths.Count == 0 ? PlanStep.RelaxedCurve : PlanStep.Curve;
-            _plan.Hint = null;
-        }
-        else
-        {
-            try
-            {
-                _plan = await Task.Run(() => LayoutPlanner.Plan(_scene, _icons, new PlannerOptions { Style = style }));
-            }
-            catch (Exception e)
-            {
-                _style = previous;
-                StyleNote.Text = LayoutStyles.Describe(previous);
-                Toast($"Could not plan a {LayoutStyles.Label(style)} layout: {e.Message}", ToastKind.Error);
-                return;
-            }
-        }
-
-        // A new draft replaces the old one, so edits made under the previous style are dropped and
-        // Undo starts empty.
-        _draft = LayoutDraft.FromPlan(_plan!, _scene);
-        _draft.Changed += OnDraftChanged;
-        RenderScene();
-        UpdateDetails(true);
     }
 
     /// <summary>The paths to draw: the scene's own anchors for the free-form style, the plan's otherwise.</summary>

@@ -112,9 +112,6 @@ public partial class MainWindow : Window
             : Theme.Name + (Theme.Author is { Length: > 0 } a ? "  ·  by " + a : "");
     }
 
-    /// <summary>One walkthrough stop: the element to highlight, a title and a text.</summary>
-    private sealed record TourStop(Func<FrameworkElement> Target, string Title, string Text);
-
     /// <summary>App preferences for onboarding.</summary>
     private sealed class EditorSettings
     {

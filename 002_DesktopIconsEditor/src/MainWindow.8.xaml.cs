@@ -57,10 +57,10 @@ public partial class MainWindow : Window
         if (style != default)
         {
             var focus = LayoutStyles.FindFocus(scene).What;
-            // Only Orbit, Ring and Spiral get the fallback wording; a planet focus, or any other
+            // Only Orbit, Halo and Spiral get the fallback wording; a planet focus, or any other
             // style, just ends with a full stop.
             StyleNote.Text = LayoutStyles.Describe(style) +
-                (style is LayoutStyle.Orbit or LayoutStyle.Ring or LayoutStyle.Spiral && focus != "planet"
+                (style is LayoutStyle.Orbit or LayoutStyle.Halo or LayoutStyle.Spiral && focus != "planet"
                     ? focus == "subject"
                         ? ". No planet found, so it circles the main subject."
                         : ". No planet or subject found, so it circles the middle."

@@ -53,7 +53,7 @@ namespace DesktopIcons.Editor
                 });
 
                 _basePlan = basePlan;   // the theme worth starting from, before any customising
-                ShowThemePlan(plan, art, frames, saved: true);
+                ShowThemePlan(plan, art, frames, animateSwatches: true);
                 ShowAccentChoices();
             }
             catch (System.Exception ex) { ThemeSummary.Text = "Couldn't build a theme: " + ex.Message; }
@@ -113,7 +113,7 @@ namespace DesktopIcons.Editor
 
                 if (style == _themeStyle && fx == _effects && _basePlan == basePlan)   // ignore results superseded mid-render
                 {
-                    ShowThemePlan(plan, art, frames, saved: false);
+                    ShowThemePlan(plan, art, frames, animateSwatches: false);
                 }
             }
             catch (System.Exception ex) { Toast("Couldn't redraw the theme: " + ex.Message, ToastKind.Error); }
@@ -200,7 +200,7 @@ namespace DesktopIcons.Editor
         /// &lt;style label&gt; theme".
         /// </summary>
         private string DefaultThemeName() =>
-            _customTheme?.Name ?? (_themeStyle == ThemeStyle.Default ? "My theme" : $"My {ThemeStyles.Label(_themeStyle)} theme");
+            _customTheme?.Name ?? (_themeStyle == ThemeStyle.Classic ? "My theme" : $"My {ThemeStyles.Label(_themeStyle)} theme");
 
         private void BuildModePicker()
         {
@@ -208,8 +208,8 @@ namespace DesktopIcons.Editor
             foreach (var (text, mode, tip) in new[]
             {
                 ("From wallpaper", (ThemeMode?)null, "Light or dark to suit how bright the wallpaper is"),
-                ("Light", ThemeMode.Light, "Light Windows, dark glyphs on icons"),
-                ("Dark", ThemeMode.Dark, "Dark Windows, white glyphs on icons"),
+                ("Light", DesktopIcons.Theming.ThemeMode.Light, "Light Windows, dark glyphs on icons"),
+                ("Dark", DesktopIcons.Theming.ThemeMode.Dark, "Dark Windows, white glyphs on icons"),
             })
             {
                 var radio = new RadioButton
@@ -272,7 +272,7 @@ namespace DesktopIcons.Editor
                 };
                 // Picking the wallpaper's accent while no accent is pinned passes null, so the
                 // theme keeps following the wallpaper instead of pinning that colour.
-                dot.Click += async (_, _) => await SetAccentAsync(colour == palette.Accent && !_tweakAccent.HasValue ? null : colour);
+                dot.Click += async (_, _) => await TweakAccentAsync(colour == palette.Accent && !_tweakAccent.HasValue ? null : colour);
                 AccentChoices.Children.Add(dot);
             }
 
@@ -301,7 +301,7 @@ namespace DesktopIcons.Editor
         {
             if (e.Key != System.Windows.Input.Key.Enter) { return; }
             // A malformed entry only raises a warning; the text stays in the box for correcting.
-            try { await SetAccentAsync(Rgb.Parse(AccentHex.Text)); }
+            try { await TweakAccentAsync(Rgb.Parse(AccentHex.Text)); }
             catch (System.FormatException) { Toast("Type a colour as #RRGGBB, for example #3A7BD5.", ToastKind.Warning); }
         }
 

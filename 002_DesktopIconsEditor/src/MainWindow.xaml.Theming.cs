@@ -41,14 +41,14 @@ public partial class MainWindow
         // Null means no saved theme, so the suggested icons are shown again.
         if (theme is null)
         {
-            ResetToSuggested();
+            await ApplyTheme(null);
             return;
         }
 
         // A theme carries the wallpaper it was saved with (see its Wallpaper property), but
         // the address it was SAVED from may be gone by the time it is applied ( the folder it
         // came from, an old share ), so the stored bytes have to be enough on their own.
-        string? image = theme.ExtractWallpaper(_store, StagingFolder());
+        string? image = theme.InstallWallpaper();
         if (image is null)
         {
             // A theme without a picture in it previously kept whatever wallpaper was showing
@@ -66,9 +66,9 @@ public partial class MainWindow
         // _customTheme to name the theme.
         _customTheme = theme;
         ThemeNameBox.Text = theme.Name;
-        WallpaperBox.Text = image;
-        OfferWallpaper(image);
-        await PrepareThemeAsync(image, FitFor(PositionBox.Text));
+        _effects = theme.Effects;
+        SetStyleQuietly(theme.Style);
+        await PrepareThemeAsync(image, DesktopIcons.Analysis.WallpaperFit.Fill);
     }
 
     /// <summary>Stop previewing a saved theme and go back to the icons suggested from the wallpaper.</summary>
@@ -209,13 +209,13 @@ public partial class MainWindow
     /// <summary>Open a .dtheme: keep a copy, and preview it exactly as the person sent it.</summary>
     async Task ImportThemeAsync(string file)
     {
-        ThemeFile theme;
+        CustomTheme theme;
         try
         {
             // The library is on another disk sometimes (external drive, networked folder) and
             // reading a theme is small, but it is file I/O all the same, so it stays off the
             // thread that paints the preview.
-            theme = await Task.Run(() => ThemeFile.Read(file));
+            theme = await Task.Run(() => CustomTheme.Load(file));
         }
         catch (Exception ex)
         {
@@ -226,7 +226,7 @@ public partial class MainWindow
         string location;
         try
         {
-            location = await Task.Run(() => MyThemes.SaveCopy(file, theme.Choices));
+            location = (await Task.Run(() => CustomTheme.Import(file))).Path!;
         }
         catch (Exception ex)
         {
@@ -237,7 +237,8 @@ public partial class MainWindow
 
         // This runs whether or not the copy was kept, so a theme that was sent is always
         // previewed.
-        await UseCustomThemeAsync(CustomTheme.From(theme));
+        LoadLibrary(location);
+        await UseCustomThemeAsync(theme);
         // A failed copy is told apart from a saved one by the leading '(' put there in the catch
         // above. A real saved location must therefore never start with '('.
         Toast(location.StartsWith('(')
@@ -351,11 +352,11 @@ public partial class MainWindow
             box.Tag = swatch;
         }
 
-        ThemeModeChip.Content = plan.Mode == ThemeMode.Dark ? "Dark mode" : "Light mode";
+        ThemeModeChip.Content = plan.Mode == DesktopIcons.Theming.ThemeMode.Dark ? "Dark mode" : "Light mode";
         // The badge describes the wallpaper's own analysis (_basePlan), not the mode the plan
         // chose, so it can differ from the chip above. With no base plan it reads "bright
         // wallpaper".
-        ModeBadge.Text = _basePlan?.Palette.Mode == ThemeMode.Dark
+        ModeBadge.Text = _basePlan?.Palette.Mode == DesktopIcons.Theming.ThemeMode.Dark
             ? "dark wallpaper"
             : "bright wallpaper";
 
@@ -411,8 +412,8 @@ public partial class MainWindow
 
             // Sequenced rather than all at once: the eye tracks one arrival at a time.
             Motion.To(band.RenderTransform, ScaleTransform.ScaleYProperty, 1, 420,
-                      beginMs: 60 * column,
-                      easing: Motion.Pop);
+                      delayMs: 60 * column,
+                      ease: Motion.Pop);
             column++;
         }
 
@@ -444,10 +445,10 @@ public partial class MainWindow
         }
 
         IReadOnlyList<IconChoice> choices = _themePlan.Icons;
-        int brands    = choices.Count(c => c.Action == IconAction.Brand);
-        int tinted    = choices.Count(c => c.Action == IconAction.Tint);
-        int folders   = choices.Count(c => c.Action == IconAction.Folder);
-        int left      = choices.Count(c => c.Action == IconAction.Keep);
+        int brands    = choices.Count(c => c.Action == IconAction.PackGlyph);
+        int tinted    = choices.Count(c => c.Action == IconAction.Restyle);
+        int folders   = choices.Count(c => c.Action == IconAction.FolderGlyph);
+        int left      = choices.Count(c => c.Action == IconAction.Skip);
         // An elevated process needs no permission, so nothing is reported as shared.
         int shared    = IconApplier.IsElevated ? 0 : SharedCount;
 
@@ -585,7 +586,7 @@ public partial class MainWindow
 
         if (choices.Mode)
         {
-            steps.Add("switch Windows to " + (plan.Mode == ThemeMode.Dark ? "dark" : "light") + " mode");
+            steps.Add("switch Windows to " + (plan.Mode == DesktopIcons.Theming.ThemeMode.Dark ? "dark" : "light") + " mode");
         }
 
         if (choices.Cursors)
@@ -598,7 +599,7 @@ public partial class MainWindow
         string message = "This will " + JoinWords(steps)
             // Named only when it is not the default, because the words default carries no
             // information: telling everyone "this will do Balanced" says nothing.
-            + (plan.Style == ThemeStyle.Balanced && plan.Effects is null
+            + (plan.Style == ThemeStyle.Classic && plan.Effects is null
                ? "."
                : ", all in " + StyleName(plan) + ".");
         if (includeShared && !IconApplier.IsElevated)

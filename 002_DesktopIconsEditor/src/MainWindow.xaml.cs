@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 
     private Rgb? _tweakAccent;
 
-    private ThemeMode? _tweakMode;
+    private DesktopIcons.Theming.ThemeMode? _tweakMode;
 
     private CustomTheme? _customTheme;
 
@@ -140,16 +140,6 @@ public partial class MainWindow : Window
     private List<TourStop>? _tour;
 
     private int _tourAt;
-
-
-
-    private static readonly Color SubjectColor;
-
-    private static readonly Color ShelfColor;
-
-    private static readonly Color ArcColor;
-
-    private static readonly Color AiColor;
 
 
 
@@ -184,26 +174,6 @@ public partial class MainWindow : Window
 
 
     // -------------------------------------------------------------- helpers
-
-    /// <summary>
-
-    /// Demo mode, if the editor was started with a folder: review a wallpaper against the
-
-    /// icons a real desktop would have, drawn as files rather than shortcuts. Nothing is
-
-    /// read from Explorer and nothing is written anywhere. Null in normal use.
-
-    /// </summary>
-
-    private static readonly string? DemoFolder;
-
-
-
-    /// <summary>A wallpaper to use in place of whatever the desktop is showing.</summary>
-
-    private static readonly string? DemoWallpaper;
-
-
 
     /// <summary>Demo mode: true when the editor was given a demo folder.</summary>
 
@@ -299,7 +269,7 @@ public partial class MainWindow : Window
 
         // Stopping inside the tick makes the timer one-shot, so each start runs ApplyTheme once,
         // 300 ms later.
-        _effectsTimer.Tick += (_, _) => { _effectsTimer.Stop(); ApplyTheme(); };
+        _effectsTimer.Tick += OnEffectsSettled;
 
 
 
@@ -317,11 +287,11 @@ public partial class MainWindow : Window
 
             "The tile behind each icon; None puts the glyph straight on the wallpaper");
 
-        Slide("Corners", 0, 0.5, e => e.Roundness, (e, v) => e with { Roundness = v },
+        Slide("Corners", 0, 0.5, e => e.Corner, (e, v) => e with { Corner = v },
 
             "How round the tile's corners are");
 
-        Slide("Size", 0, 0.2, e => e.Padding, (e, v) => e with { Padding = v },
+        Slide("Size", 0, 0.2, e => e.Margin, (e, v) => e with { Margin = v },
 
             "How much of the icon the tile fills");
 
@@ -329,7 +299,7 @@ public partial class MainWindow : Window
 
             "Gradient, flat colour, or dark glass");
 
-        Slide("Colour punch", 0, 1.0, e => e.Vibrance, (e, v) => e with { Vibrance = v },
+        Slide("Colour punch", 0, 1.0, e => e.Punch, (e, v) => e with { Punch = v },
 
             "Push tile colours towards bright, saturated versions");
 
@@ -358,11 +328,11 @@ public partial class MainWindow : Window
             "Raised edge: light top-left, dark bottom-right");
 
         // Tilt is in degrees, shown rounded to whole numbers.
-        Slide("Tilt", 0, 15, e => e.Rotation, (e, v) => e with { Rotation = v },
+        Slide("Tilt", 0, 15, e => e.Tilt, (e, v) => e with { Tilt = v },
 
             "Each icon leans a little, like stuck-on stickers", v => $"{v:0} °");
 
-        Choice("Glyph colour", e => e.Glyph, (e, v) => e with { Glyph = v },
+        Choice("Glyph colour", e => e.Ink, (e, v) => e with { Ink = v },
 
             "The palette's glyph colour, black or white for contrast, or glowing");
 
@@ -371,22 +341,22 @@ public partial class MainWindow : Window
 
             "Logo and picture size on the tile", v => $"{v * 100:0}%");
 
-        Slide("Sticker edge", 0, 1.0, e => e.StickerCut, (e, v) => e with { StickerCut = v },
+        Slide("Sticker edge", 0, 1.0, e => e.Sticker, (e, v) => e with { Sticker = v },
 
             "A contrasting border cut around the glyph");
 
         // The slider runs 0–48 in steps of 4, and 0 is shown as "Off".
-        Slide("Pixels", 0, 48, e => e.Pixel, (e, v) => e with { Pixel = v },
+        Slide("Pixels", 0, 48, e => e.Pixels, (e, v) => e with { Pixels = (int)v },
 
             "Turn icons into pixel art; fewer pixels is chunkier", v => v is 0 ? "Off" : $"{v:0} px",
 
-            snap: 4);
+            tick: 4);
 
-        Choice("Cursors", e => e.Cursors, (e, v) => e with { Cursors = v },
+        Choice("Cursors", e => e.Cursor, (e, v) => e with { Cursor = v },
 
             "Which cursor look goes with these icons");
 
-        Toggle("Dark Windows", e => e.DarkMode, (e, v) => e with { DarkMode = v },
+        Toggle("Dark Windows", e => e.DarkWindows, (e, v) => e with { DarkWindows = v },
 
             "Always switch Windows to dark mode with this look");
 

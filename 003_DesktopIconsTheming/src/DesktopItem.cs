@@ -3,8 +3,6 @@ using DesktopIcons.Core;
 
 namespace DesktopIcons.Theming;
 
-public enum ItemKind { Shortcut, WebShortcut, Folder, File, SystemItem }
-
 /// <summary>A desktop icon together with the things it's allowed to look like.</summary>
 public sealed record DesktopItem(
     DesktopIcon Icon,

@@ -202,7 +202,7 @@ public static class DesktopTheme
             choices.Accent ? plan.Accent : null,
             choices.Mode ? plan.Mode : null,
             cursors is null ? null : cursors.ToDictionary(c => c.Key.ToString(),
-                c => c.Value)), plan.Name);
+                c => c.Value), plan.Name));
         // Other cursor sets are pruned only when a cursor folder was written and the settings call
         // returned an empty list. The folder just written is always kept, so the scheme that was
         // just set still has its files.

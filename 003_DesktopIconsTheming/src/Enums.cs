@@ -25,13 +25,6 @@ public enum CursorRole
     Person = 16,
 }
 
-public enum GlyphInk
-{
-    Palette = 0,
-    Contrast = 1,
-    Glow = 2,
-}
-
 public enum IconAction
 {
     PackGlyph = 0,
@@ -40,6 +33,9 @@ public enum IconAction
     Skip = 3,
 }
 
+/// <summary>
+/// originals.json saves the number, so each member keeps the value it has here.
+/// </summary>
 public enum ItemKind
 {
     Shortcut = 0,
@@ -47,21 +43,6 @@ public enum ItemKind
     Folder = 2,
     SystemItem = 3,
     File = 4,
-}
-
-public enum LineColor
-{
-    Ink = 0,
-    Shade = 1,
-    Light = 2,
-    Glow = 3,
-}
-
-public enum ShadowKind
-{
-    None = 0,
-    Soft = 1,
-    Hard = 2,
 }
 
 /// <summary>
@@ -80,28 +61,4 @@ public enum ThemeStyle
     Neon = 1,
     Pixel = 2,
     Punk = 3,
-}
-
-public enum TileFill
-{
-    Gradient = 0,
-    Flat = 1,
-    Glass = 2,
-}
-
-public enum TileShape
-{
-    Rounded = 0,
-    Circle = 1,
-    Square = 2,
-    Chamfer = 3,
-    None = 4,
-}
-
-public enum TileTexture
-{
-    None = 0,
-    Halftone = 1,
-    Scanlines = 2,
-    Stripes = 3,
 }

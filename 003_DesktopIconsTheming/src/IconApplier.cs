@@ -165,9 +165,9 @@ public sealed class IconApplier
             foreach (var link in r.Done) Notify(link);
             // Falls back to the file name when the link isn't one of the names collected above.
             skipped.AddRange(r.Failed.Select(f =>
-                (sharedNames.GetValueOrDefault(f.Link, Path.GetFileNameWithoutExtension(f.Link)), f.Error)));
+                (sharedNames.GetValueOrDefault(f.Path, Path.GetFileNameWithoutExtension(f.Path)), f.Reason)));
             if (r.Done.Count > 0) RemoveOldSets(Path.Combine(SharedShortcuts.IconRoot, "sets"), sharedSets);
-            else ForgetUnchanged(r.Failed.Select(f => f.Link));
+            else ForgetUnchanged(r.Failed.Select(f => f.Path));
         }
         Save();
         RemoveOldSets(Path.Combine(Root, "sets"), sets);
@@ -250,7 +250,7 @@ public sealed class IconApplier
                 Notify(link);
                 restored++;
             }
-            failed.AddRange(r.Failed.Select(f => (Path.GetFileNameWithoutExtension(f.Link), f.Error)));
+            failed.AddRange(r.Failed.Select(f => (Path.GetFileNameWithoutExtension(f.Path), f.Reason)));
         }
         Save();
         // Icon sets are deleted only when nothing is remembered any more; remaining changed items

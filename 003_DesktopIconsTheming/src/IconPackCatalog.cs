@@ -18,13 +18,13 @@ public static class IconPackCatalog
     /// Simple Icons: brand marks as single-path SVGs with their published hex colors, CC0,
     /// fetched once at a fixed version and checked against its SHA-512; extraction accepts
     /// only icons/*.svg, data/*.json and the license and package files, and only under the
-    /// install folder.
+    /// install folder. DESKICONS_WEB_ROOT, when set, stands in for the registry's host.
     /// </summary>
     public static readonly IconPackInfo SimpleIcons = new(
         Id: "simple-icons",
         Title: "Simple Icons",
         Version: "16.39.0",
-        Url: "https://registry.npmjs.org/simple-icons/-/simple-icons-16.39.0.tgz",
+        Url: $"{Environment.GetEnvironmentVariable("DESKICONS_WEB_ROOT") ?? "https://registry.npmjs.org"}/simple-icons/-/simple-icons-16.39.0.tgz",
         Size: 6524551,
         Sha512Base64: "LHSABBcOUtTnBTclT0cNigYQkcYrJQONMD3E3FTIfkg3i2BOH7y8U8dYJapwxODMLgK5QRNlmKGzLZF1gLE6mQ==",
         License: "CC0-1.0");
