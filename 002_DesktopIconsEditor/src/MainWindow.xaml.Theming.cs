@@ -42,6 +42,10 @@ public partial class MainWindow
         if (theme is null)
         {
             await ApplyTheme(null);
+            // A saved theme's own picture may have become the base plan; the wallpaper's colours
+            // come from the analysed picture, so that picture is read again.
+            var (picture, fit) = _imageOverride is { } preview ? (preview, default) : CurrentWallpaper();
+            if (_basePlan is not null && _basePlan.Wallpaper != picture) { await PrepareThemeAsync(picture, fit); }
             return;
         }
 

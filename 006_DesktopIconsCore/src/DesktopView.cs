@@ -26,7 +26,9 @@ public sealed class DesktopView : IDisposable
         var windows = (IShellWindows)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_ShellWindows, true)!)!;
         try
         {
-            object location = CSIDL_DESKTOP, root = Type.Missing;
+            // The root location means nothing for the desktop, so it goes empty (VT_EMPTY).
+            object location = CSIDL_DESKTOP;
+            object? root = null;
             var desktop = windows.FindWindowSW(ref location, ref root, SWC_DESKTOP, out _, SWFO_NEEDDISPATCH)
                           ?? throw new InvalidOperationException("Explorer's desktop is not running.");
             var service = SID_STopLevelBrowser;

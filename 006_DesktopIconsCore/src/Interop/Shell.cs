@@ -17,7 +17,7 @@ interface IShellWindows
     void OnNavigate(int lCookie, ref object pvarLoc);
     void OnActivated(int lCookie, bool fActive);
     [return: MarshalAs(UnmanagedType.IDispatch)]
-    object FindWindowSW(ref object pvarLoc, ref object pvarLocRoot, int swClass, out int pHWND, int swfwOptions);
+    object FindWindowSW(ref object pvarLoc, ref object? pvarLocRoot, int swClass, out int pHWND, int swfwOptions);
 }
 
 [ComImport, Guid("6D5140C1-7436-11CE-8034-00AA006009FA"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

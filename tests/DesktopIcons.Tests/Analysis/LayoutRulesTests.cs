@@ -128,4 +128,33 @@ public class LayoutRulesTests
         Assert.Equal(snapshot.PreviousWallpaper, loaded.PreviousWallpaper);
         Assert.Equal(snapshot.CapturedAt, loaded.CapturedAt);
     }
+
+    [Fact]
+    public void FitCircle_FitsARimAndRefusesALine()
+    {
+        var rim = Enumerable.Range(0, 12).Select(i => new Point(100 + 50 * Math.Cos(i * Math.PI / 6), 80 + 50 * Math.Sin(i * Math.PI / 6))).ToList();
+        Assert.True(WallpaperAnalyzer.FitCircle(rim, out var cx, out var cy, out var r, out var resid));
+        Assert.Equal((100, 80, 50), (Math.Round(cx), Math.Round(cy), Math.Round(r)));
+        Assert.True(resid < 1);
+        Assert.False(WallpaperAnalyzer.FitCircle([new Point(0, 0), new Point(5, 5), new Point(10, 10)], out _, out _, out _, out _));
+    }
+
+    [Fact]
+    public void SplitRuns_KeepsFeasibleRunsLongEnough_AndJoinsARunAcrossALoopsStart()
+    {
+        var line = Enumerable.Range(0, 10).Select(i => new Point2f(i * 10, 0)).ToList();
+        // Points 3 and 4 are blocked: 0..2 is 20 long, 5..9 is 40 long.
+        var open = WallpaperAnalyzer.SplitRuns(line, closed: false, p => p.X is not (30 or 40), minLength: 30);
+        Assert.Equal([50f, 60, 70, 80, 90], Assert.Single(open).Select(p => p.X));
+        Assert.Equal(40, WallpaperAnalyzer.PathLength(open[0]));
+        // On a loop, 7..9 and 0..1 are one run.
+        var loop = WallpaperAnalyzer.SplitRuns(line, closed: true, p => p.X is not (20 or 30 or 40 or 50 or 60), minLength: 0);
+        Assert.Equal([70f, 80, 90, 0, 10], Assert.Single(loop).Select(p => p.X));
+    }
+
+    [Theory]
+    [InlineData("a brown dog", true)]
+    [InlineData("old-wooden_shelf", false)]
+    public void IsSubjectLabel_MatchesWholeWords(string label, bool subject) =>
+        Assert.Equal(subject, WallpaperAnalyzer.IsSubjectLabel(label));
 }

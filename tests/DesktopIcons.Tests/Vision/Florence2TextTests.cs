@@ -31,7 +31,7 @@ public sealed class Florence2TextTests : IDisposable
     }
 
     [Fact]
-    public void Tokenizer_round_trips_text_and_locations()
+    public void Tokenizer_RoundTripsTextAndLocations()
     {
         var ids = _tokenizer.Encode("a cat<loc_5>é");
         Assert.Equal([0, 4, 10, 55, 16, 17, 2], ids);
@@ -41,7 +41,7 @@ public sealed class Florence2TextTests : IDisposable
     /// <summary>A box before any label and an inverted one are dropped; a box with no new text keeps
     /// the label before it; markers are no part of a label.</summary>
     [Fact]
-    public void Decoded_locations_become_labelled_boxes()
+    public void Decoded_LocationsBecomeLabelledBoxes()
     {
         var text = _tokenizer.Decode(_tokenizer.Encode("<loc_1><loc_1><loc_2><loc_2>Cat<loc_100><loc_200><loc_500><loc_600>" +
             "<loc_10><loc_10><loc_20><loc_20>dog<loc_0><loc_0><loc_999><loc_999></s>mat<loc_300><loc_300><loc_200><loc_400>"));

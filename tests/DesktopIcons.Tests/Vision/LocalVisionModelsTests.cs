@@ -21,7 +21,7 @@ public sealed class LocalVisionModelsTests : IDisposable
     }
 
     [Fact]
-    public void Depth_map_has_the_picture_size()
+    public void Depth_MapHasThePictureSize()
     {
         TinyModels.Depth(_store);
         using var models = new LocalVisionModels(_store);
@@ -33,7 +33,7 @@ public sealed class LocalVisionModelsTests : IDisposable
     }
 
     [Fact]
-    public void Analyzer_runs_its_depth_stage()
+    public void Analyzer_RunsItsDepthStage()
     {
         TinyModels.Depth(_store);
         using var models = new LocalVisionModels(_store);
@@ -49,7 +49,7 @@ public sealed class LocalVisionModelsTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void Segment_gives_a_mask_of_the_picture_size(bool rawImageEncoder)
+    public void Segment_GivesAMaskOfThePictureSize(bool rawImageEncoder)
     {
         TinyModels.Sam(_store, rawImageEncoder);
         using var models = new LocalVisionModels(_store);
@@ -66,7 +66,7 @@ public sealed class LocalVisionModelsTests : IDisposable
     [Theory]
     [InlineData(false, "OnnxRuntimeException")]
     [InlineData(true, "missing inputs point_labels")]
-    public void Broken_model_skips_its_stage_and_says_why(bool decoderLacksLabels, string reason)
+    public void Broken_ModelSkipsItsStageAndSaysWhy(bool decoderLacksLabels, string reason)
     {
         TinyModels.Depth(_store);
         TinyModels.Sam(_store, withLabels: !decoderLacksLabels);

@@ -32,7 +32,7 @@ public sealed class ModelDownloadTests : IDisposable
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task Download_installs_a_served_model(bool pinned)
+    public async Task Download_InstallsAServedModel(bool pinned)
     {
         var model = Model(pinned ? Sha : null, _bytes.Length);
         await _store.DownloadAsync(model);
@@ -43,7 +43,7 @@ public sealed class ModelDownloadTests : IDisposable
     [Theory]
     [InlineData("0000000000000000000000000000000000000000000000000000000000000000", 0)]
     [InlineData(null, 1)]   // shorter than pinned
-    public async Task Download_refuses_bytes_that_do_not_match(string? sha256, int extra)
+    public async Task Download_RefusesBytesThatDoNotMatch(string? sha256, int extra)
     {
         var model = Model(sha256 ?? Sha, _bytes.Length + extra);
         await Assert.ThrowsAsync<InvalidDataException>(() => _store.DownloadAsync(model));
@@ -53,7 +53,7 @@ public sealed class ModelDownloadTests : IDisposable
     }
 
     [Fact]
-    public async Task File_already_at_full_size_is_not_fetched_again()
+    public async Task File_AlreadyAtFullSizeIsNotFetchedAgain()
     {
         var model = Model(Sha, 5, repo: "acme/gone");   // the host has no such file
         Directory.CreateDirectory(Path.GetDirectoryName(_store.PathOf(model, model.Files[0]))!);
