@@ -190,34 +190,7 @@ public partial class MainWindow : Window
         // Outside a demo the icons come straight from the desktop view.
         if (DemoFolder is null) return view.GetIcons();
 
-
-
-        // A synthetic grid with the desktop's metrics, so the layout engine treats the
-
-        // icons exactly as it would real ones. Directories lead, as on a real desktop.
-
-        var entries = Directory.EnumerateDirectories(DemoFolder)
-
-            .OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
-
-            .Concat(Directory.EnumerateFiles(DemoFolder).OrderBy(p => p,
-                StringComparer.OrdinalIgnoreCase))
-
-            .ToList();
-
-        // Icons fill columns of eight, top to bottom, then move one column right; i / 8 and i % 8
-        // are integer division, so i = 10 sits in column 1, row 2, at (2 + CellWidth, 2 + 2 ×
-        // CellHeight). Shortcuts (.lnk and .url) are labelled without their extension, and all
-        // other files keep it.
-        return entries.Select((path, i) => new DesktopIcon(
-
-            Path.GetExtension(path).Equals(".lnk", StringComparison.OrdinalIgnoreCase)
-
-                || Path.GetExtension(path).Equals(".url", StringComparison.OrdinalIgnoreCase)
-
-                    ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(path),
-
-            path, 2 + i / 8 * metrics.CellWidth, 2 + i % 8 * metrics.CellHeight)).ToList();
+        return DemoDesktop.IconsIn(DemoFolder, metrics);
     }
 
 
@@ -267,8 +240,8 @@ public partial class MainWindow : Window
 
         _effectsTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
 
-        // Stopping inside the tick makes the timer one-shot, so each start runs ApplyTheme once,
-        // 300 ms later.
+        // OnEffectsSettled stops the timer inside the tick, making it one-shot, so each start rebuilds
+        // the theme once, 300 ms later.
         _effectsTimer.Tick += OnEffectsSettled;
 
 

@@ -1,5 +1,4 @@
 using DesktopIcons.Analysis;
-using DesktopIcons.Core;
 using DesktopIcons.Vision;
 using OpenCvSharp;
 
@@ -92,7 +91,7 @@ static class Program
         // the whole screen.
         var screen = new Size(1920, 1080);
         var metrics = IconMetrics.Default;
-        var icons = IconsIn(iconsFolder, metrics);
+        var icons = DemoDesktop.IconsIn(iconsFolder, metrics);
         using var vision = new LocalVisionModels(null);
         using var image = WallpaperSource.Load(picture);
         using var scene = WallpaperAnalyzer.Analyze(image, WallpaperFit.Fill, screen, new Rect(0, 0, screen.Width, screen.Height),
@@ -114,17 +113,6 @@ static class Program
         output.WriteLine($"Wrote analysis.png and plan.png in {Path.GetFullPath(outFolder)}");
         return 0;
     }
-
-    /// <summary>One icon per entry, directories first, in columns of eight from the top left: the
-    /// grid the editor's demo mode lays out, so the plan starts from what a real desktop holds.</summary>
-    static List<DesktopIcon> IconsIn(string folder, IconMetrics metrics) =>
-        Directory.EnumerateDirectories(folder).OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
-            .Concat(Directory.EnumerateFiles(folder).OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
-            .Select((path, i) => new DesktopIcon(
-                Path.GetExtension(path).Equals(".lnk", StringComparison.OrdinalIgnoreCase)
-                    || Path.GetExtension(path).Equals(".url", StringComparison.OrdinalIgnoreCase)
-                        ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(path),
-                path, 2 + i / 8 * metrics.CellWidth, 2 + i % 8 * metrics.CellHeight)).ToList();
 
     /// <summary>A line per tenth of each file. Written at once, unlike Progress&lt;T&gt;, which posts
     /// to the pool, so no line lands out of order or after the outcome.</summary>
