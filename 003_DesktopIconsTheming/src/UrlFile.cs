@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace DesktopIcons.Theming;
@@ -11,12 +12,17 @@ public static class UrlFile
 {
     private const string Section = "[InternetShortcut]";
 
+    static UrlFile() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
+    /// <summary>How the profile APIs take a file without a byte order mark: in the ANSI code page.</summary>
+    private static Encoding Ansi => Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage);
+
     /// <summary>The [InternetShortcut] keys and values; key names ignore case, as Windows' do.</summary>
     public static Dictionary<string, string> Read(string path)
     {
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var inSection = false;
-        foreach (var line in File.ReadAllLines(path))
+        foreach (var line in File.ReadAllLines(path, Ansi))
         {
             var t = line.Trim();
             if (t.StartsWith('[')) { inSection = t.Equals(Section, StringComparison.OrdinalIgnoreCase); continue; }
@@ -32,9 +38,9 @@ public static class UrlFile
     {
         Encoding encoding;
         List<string> lines;
-        // Without a byte order mark the file is taken as BOM-less UTF-8 and written back so: a mark
-        // the file didn't have would hide its first section from the profile APIs.
-        using (var reader = new StreamReader(path, new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true))
+        // Without a byte order mark the file is taken in the ANSI code page and written back so, as the
+        // profile APIs read it: a mark the file didn't have would hide its first section from them.
+        using (var reader = new StreamReader(path, Ansi, detectEncodingFromByteOrderMarks: true))
         {
             lines = reader.ReadToEnd().Split(["\r\n", "\n"], StringSplitOptions.None).ToList();
             encoding = reader.CurrentEncoding;

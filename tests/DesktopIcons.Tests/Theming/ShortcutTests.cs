@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using DesktopIcons.Core;
 using DesktopIcons.Theming;
@@ -31,21 +32,25 @@ public class ShortcutTests
     [Theory]
     [InlineData("utf-16")]
     [InlineData("utf-8-bom")]
-    [InlineData("utf-8")]
+    [InlineData("ansi")]
     public void UrlFile_Set_KeepsTheFileEncoding_AndAddsAMissingSection(string kind)
     {
-        var encoding = kind switch { "utf-16" => Encoding.Unicode, "utf-8-bom" => new UTF8Encoding(true), _ => new UTF8Encoding(false) };
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        // Without a mark, Windows' profile APIs read the ANSI code page: 1252 here, so é is one byte.
+        var encoding = kind switch { "utf-16" => Encoding.Unicode, "utf-8-bom" => new UTF8Encoding(true), _ => Encoding.GetEncoding(1252) };
         var file = Path.GetTempFileName();
         try
         {
             File.WriteAllText(file, "[Other]\r\nx=y\r\n", encoding);
-            UrlFile.Set(file, new() { ["URL"] = "https://example.org/" });
-            var bytes = File.ReadAllBytes(file);
-            Assert.Equal(encoding.GetPreamble(), bytes[..encoding.GetPreamble().Length]);
-            Assert.Equal("[InternetShortcut]\r\nURL=https://example.org/\r\n[Other]\r\nx=y\r\n",
-                encoding.GetString(bytes[encoding.GetPreamble().Length..]));
+            UrlFile.Set(file, new() { ["IconFile"] = @"C:\Users\José\w.ico" });
+            var expected = "[InternetShortcut]\r\nIconFile=C:\\Users\\José\\w.ico\r\n[Other]\r\nx=y\r\n";
+            Assert.Equal([.. encoding.GetPreamble(), .. encoding.GetBytes(expected)], File.ReadAllBytes(file));
+            if (kind == "ansi") Assert.Contains((byte)0xE9, File.ReadAllBytes(file));
+            Assert.Equal(@"C:\Users\José\w.ico", UrlFile.Read(file)["IconFile"]);
         }
-        finally { File.Delete(file); }
+        finally { File.Delete(file); CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
