@@ -629,7 +629,8 @@ public partial class MainWindow : Window
         {
             // Prefer below the target, then above, then to a side, then over it.
             double centreX = Math.Clamp(s.X + s.Width / 2 - cardWidth / 2, 12, width - cardWidth - 12);
-            double centreY = Math.Clamp(s.Y + s.Height / 2 - cardHeight / 2, 12, height - cardHeight - 12);
+            // A card taller than the layer allows keeps the 12 px top margin.
+            double centreY = Math.Clamp(s.Y + s.Height / 2 - cardHeight / 2, 12, Math.Max(12, height - cardHeight - 12));
             if (s.Bottom + GalleryGap + cardHeight <= height - 12)
             {
                 x = centreX;
@@ -655,7 +656,7 @@ public partial class MainWindow : Window
                 x = centreX;
                 // When no side has room, the card overlaps the target, its bottom 24 px above the
                 // target's bottom edge.
-                y = Math.Clamp(s.Bottom - cardHeight - 24, 12, height - cardHeight - 12);
+                y = Math.Clamp(s.Bottom - cardHeight - 24, 12, Math.Max(12, height - cardHeight - 12));
             }
         }
         else

@@ -29,12 +29,12 @@ public partial class MainWindow : Window
         // run yet.
         if (_busy || _scene is null) return;
 
-        // Local copies keep the background planner on one snapshot; the reference check after the
-        // await drops the result if the scene was replaced meanwhile.
+        // Local copies keep the background planner on one snapshot; the checks after the await drop
+        // the result if the scene was replaced or another style was picked meanwhile.
         var scene = _scene;
         var icons = _icons;
         var plan = await Task.Run(() => LayoutPlanner.Plan(scene, icons, new PlannerOptions { Style = style }));
-        if (!ReferenceEquals(_scene, scene)) return;
+        if (!ReferenceEquals(_scene, scene) || _style != style) return;
 
         _plan = plan;
         _draft = LayoutDraft.FromPlan(plan, scene);

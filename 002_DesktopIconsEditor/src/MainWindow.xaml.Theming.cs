@@ -248,7 +248,7 @@ public partial class MainWindow
         Toast(location.StartsWith('(')
                   ? $"Couldn't keep a copy in My themes {location}, but it is applied."
                   : $"Added \"{theme.Name}\" to My themes. Apply it when you are ready.",
-              ToastKind.Success);
+              location.StartsWith('(') ? ToastKind.Warning : ToastKind.Success);
     }
 
     async void DeleteTheme_Click(object sender, RoutedEventArgs e)
@@ -270,7 +270,7 @@ public partial class MainWindow
             // Deleting a file that is already gone does not throw.
             File.Delete(theme.Path);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Toast(ex.Message, ToastKind.Error);
             return;
@@ -422,15 +422,16 @@ public partial class MainWindow
         }
 
         // Clip to the strip's own size, so the ScaleTransform's overshoot never spills past
-        // the panel's corners; fires whenever that size becomes known.
-        SwatchStrip.SizeChanged += (_, e) =>
-        {
-            SwatchClip.Rect = new Rect(e.NewSize);
-        };
+        // the panel's corners; fires whenever that size becomes known. Removed first, so calling
+        // this again keeps a single handler.
+        SwatchStrip.SizeChanged -= ClipSwatches;
+        SwatchStrip.SizeChanged += ClipSwatches;
         // SizeChanged only fires on a later change, so the clip is set now from the current width
         // and the strip's 26-unit height. Before the first layout ActualWidth is 0.
         SwatchClip.Rect = new Rect(0, 0, SwatchStrip.ActualWidth, 26);
     }
+
+    void ClipSwatches(object sender, SizeChangedEventArgs e) => SwatchClip.Rect = new Rect(e.NewSize);
 
     /// <summary>
     /// How many of the shown shortcuts Windows keeps for every account, which it asks about
