@@ -65,7 +65,8 @@ public sealed class IconApplier
     public ApplyResult Apply(IReadOnlyList<ThemedIcon> icons, bool includeShared = false)
     {
         // Each run writes into a fresh folder, so every applied icon gets a path no earlier run
-        // used. Older runs' folders are deleted at the end.
+        // used. Older runs' folders are deleted at the end, once every remembered item carries an
+        // icon from this run.
         var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
         var sets = Path.Combine(Root, "sets", stamp);
         Directory.CreateDirectory(sets);
@@ -75,6 +76,7 @@ public sealed class IconApplier
         bool elevated = IsElevated;
         var sharedChanges = new List<SharedShortcuts.Change>();
         var sharedNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var applied = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var t in icons)
         {
@@ -144,10 +146,14 @@ public sealed class IconApplier
                         SetRegistry(item.Clsid!, values);
                         break;
                     default:
+                        // Nothing is changed, so the original just remembered is dropped again.
+                        if (_originals.Remove(item.Icon.ParsingName, out var unchanged) && unchanged.Snapshot is not null)
+                            File.Delete(unchanged.Snapshot);
                         skipped.Add((item.Name, "Windows has no per-item icon for this"));
                         continue;
                 }
                 Notify(item);
+                applied.Add(item.Icon.ParsingName);
                 saved++;
             }
             catch (Exception e) when (e is UnauthorizedAccessException or IOException or COMException)
@@ -155,9 +161,9 @@ public sealed class IconApplier
                 skipped.Add((item.Name, e is UnauthorizedAccessException ? "not allowed to change this file" : e.Message));
             }
         }
-        // Once at least one shared change succeeds, older shared sets are pruned. If none
-        // succeeded, originals are dropped for links that still don't carry our icon, so restore
-        // won't try to undo a change that never happened.
+        // Once at least one shared change succeeds and every remembered item carries an icon from
+        // this run, older shared sets are pruned. If none succeeded, originals are dropped for links
+        // that still don't carry our icon, so restore won't try to undo a change that never happened.
         if (sharedChanges.Count > 0)
         {
             var r = SharedShortcuts.Run(sharedChanges);
@@ -166,11 +172,13 @@ public sealed class IconApplier
             // Falls back to the file name when the link isn't one of the names collected above.
             skipped.AddRange(r.Failed.Select(f =>
                 (sharedNames.GetValueOrDefault(f.Path, Path.GetFileNameWithoutExtension(f.Path)), f.Reason)));
-            if (r.Done.Count > 0) RemoveOldSets(Path.Combine(SharedShortcuts.IconRoot, "sets"), sharedSets);
+            applied.UnionWith(r.Done);
+            if (r.Done.Count > 0) { if (_originals.Keys.All(applied.Contains)) RemoveOldSets(Path.Combine(SharedShortcuts.IconRoot, "sets"), sharedSets); }
             else ForgetUnchanged(r.Failed.Select(f => f.Path));
         }
         Save();
-        RemoveOldSets(Path.Combine(Root, "sets"), sets);
+        // Items this run did not change still point into the older sets, which are then kept.
+        if (_originals.Keys.All(applied.Contains)) RemoveOldSets(Path.Combine(Root, "sets"), sets);
         // System items get no per-item notification, so this broad refresh is what makes Explorer
         // pick up their new icons.
         SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, 0, 0);
