@@ -77,7 +77,9 @@ public static class WallpaperSource
     public static Mat Load(string path)
     {
         var img = Cv2.ImDecode(File.ReadAllBytes(path), ImreadModes.Color);
-        return img.Empty() ? throw new InvalidDataException("Could not decode image: " + path) : img;
+        // As in Decode, the empty Mat is disposed before throwing.
+        if (img.Empty()) { img.Dispose(); throw new InvalidDataException("Could not decode image: " + path); }
+        return img;
     }
 
     /// <summary>Same, from bytes already in memory.</summary>
