@@ -37,25 +37,38 @@ public sealed partial class Florence2 : IDisposable
     /// </summary>
     public Florence2(string visionPath, string embedPath, string encoderPath, string decoderPath, string tokenizerPath)
     {
-        // Only the image path routes through the GPU - it is the one expensive step.
-        _vision = OnnxSessions.Create(visionPath, out var device);
-        _embed = OnnxSessions.CreateCpu(embedPath);
-        _encoder = OnnxSessions.CreateCpu(encoderPath);
-        _decoder = OnnxSessions.CreateCpu(decoderPath);
-        _tokenizer = new BartTokenizer(tokenizerPath);
-        Device = device;
+        try
+        {
+            // Only the image path routes through the GPU - it is the one expensive step.
+            _vision = OnnxSessions.Create(visionPath, out var device);
+            _embed = OnnxSessions.CreateCpu(embedPath);
+            _encoder = OnnxSessions.CreateCpu(encoderPath);
+            _decoder = OnnxSessions.CreateCpu(decoderPath);
+            _tokenizer = new BartTokenizer(tokenizerPath);
+            Device = device;
 
-        // Number of decoder layers - from the model's inputs, not assumed
-        _layers = _decoder.InputMetadata.Keys.Count(k => k.StartsWith("past_key_values.") && k.EndsWith(".decoder.key"));
+            // Number of decoder layers - from the model's inputs, not assumed
+            _layers = _decoder.InputMetadata.Keys.Count(k => k.StartsWith("past_key_values.") && k.EndsWith(".decoder.key"));
 
-        // The merged decoder branches on `use_cache_branch`; step one carries
-        // 0-length caches rather than no cache at all.
-        if (_layers == 0 || !_decoder.InputMetadata.ContainsKey("use_cache_branch"))
-            throw new InvalidDataException("Unexpected Florence-2 decoder: expected a merged decoder with a KV cache");
+            // The merged decoder branches on `use_cache_branch`; step one carries
+            // 0-length caches rather than no cache at all.
+            if (_layers == 0 || !_decoder.InputMetadata.ContainsKey("use_cache_branch"))
+                throw new InvalidDataException("Unexpected Florence-2 decoder: expected a merged decoder with a KV cache");
 
-        // Output looks names up by index in this array, so its order must match the order in which
-        // Run is asked for outputs.
-        _decoderOutputs = _decoder.OutputMetadata.Keys.ToArray();
+            // Output looks names up by index in this array, so its order must match the order in which
+            // Run is asked for outputs.
+            _decoderOutputs = _decoder.OutputMetadata.Keys.ToArray();
+        }
+        catch
+        {
+            // A half-built object is never handed out, so the sessions loaded so far are released here.
+            _vision?.Dispose();
+            _embed?.Dispose();
+            _encoder?.Dispose();
+            _decoder?.Dispose();
+            _runOptions.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Resizes to 768×768 (RGB, ImageNet mean/std, NCHW) and runs the

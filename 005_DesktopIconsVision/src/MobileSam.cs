@@ -38,7 +38,7 @@ public sealed class MobileSam : IDisposable
         _encoder = OnnxSessions.Create(encoderPath, out string device);
 
         // The decoder runs on the CPU with full graph optimisation.
-        var cpu = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+        using var cpu = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
         _decoder = new(decoderPath, cpu);
         Device = device;
 
@@ -53,7 +53,11 @@ public sealed class MobileSam : IDisposable
         // rather than on the first prompt.
         var missing = required.Where(r => !_decoder.InputMetadata.ContainsKey(r)).ToList();
         if (missing.Count > 0)
+        {
+            // The object is never handed out, so its two sessions are released here.
+            Dispose();
             throw new InvalidDataException("Unexpected SAM decoder: missing inputs " + string.Join(", ", missing));
+        }
     }
 
     /// <summary>Run the encoder once and return a prompter over the embedding - the expensive half.

@@ -18,7 +18,7 @@ internal static class OnnxSessions
         {
             try
             {
-                var options = new SessionOptions
+                using var options = new SessionOptions
                 {
                     GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
                     // DirectML requires sequential execution and no memory pattern.
@@ -48,7 +48,7 @@ internal static class OnnxSessions
     /// </summary>
     public static InferenceSession CreateCpu(string path)
     {
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             IntraOpNumThreads = Math.Max(1, Environment.ProcessorCount / 2),
