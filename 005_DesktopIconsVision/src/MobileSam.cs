@@ -35,28 +35,34 @@ public sealed class MobileSam : IDisposable
     /// <param name="decoderPath">The decoder .onnx.</param>
     public MobileSam(string encoderPath, string decoderPath)
     {
-        _encoder = OnnxSessions.Create(encoderPath, out string device);
-
-        // The decoder runs on the CPU with full graph optimisation.
-        using var cpu = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
-        _decoder = new(decoderPath, cpu);
-        Device = device;
-
-        var inputs = _encoder.InputMetadata.First();
-        _encoderInput          = inputs.Key;
-        _encoderPreprocesses   = inputs.Value.Dimensions.Length == 3;   // an HWC image; the plain encoder takes 4-D NCHW
-
-        // The decoder must take these three; the optional inputs are supplied per prompt only when it declares them.
-        string[] required = ["image_embeddings", "point_coords", "point_labels"];
-
-        // Checked at load, so an unsuitable export fails there, where the caller's Try records it,
-        // rather than on the first prompt.
-        var missing = required.Where(r => !_decoder.InputMetadata.ContainsKey(r)).ToList();
-        if (missing.Count > 0)
+        try
         {
-            // The object is never handed out, so its two sessions are released here.
-            Dispose();
-            throw new InvalidDataException("Unexpected SAM decoder: missing inputs " + string.Join(", ", missing));
+            _encoder = OnnxSessions.Create(encoderPath, out string device);
+
+            // The decoder runs on the CPU with full graph optimisation.
+            using var cpu = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+            _decoder = new(decoderPath, cpu);
+            Device = device;
+
+            var inputs = _encoder.InputMetadata.First();
+            _encoderInput          = inputs.Key;
+            _encoderPreprocesses   = inputs.Value.Dimensions.Length == 3;   // an HWC image; the plain encoder takes 4-D NCHW
+
+            // The decoder must take these three; the optional inputs are supplied per prompt only when it declares them.
+            string[] required = ["image_embeddings", "point_coords", "point_labels"];
+
+            // Checked at load, so an unsuitable export fails there, where the caller's Try records it,
+            // rather than on the first prompt.
+            var missing = required.Where(r => !_decoder.InputMetadata.ContainsKey(r)).ToList();
+            if (missing.Count > 0)
+                throw new InvalidDataException("Unexpected SAM decoder: missing inputs " + string.Join(", ", missing));
+        }
+        catch
+        {
+            // A half-built object is never handed out, so the sessions loaded so far are released here.
+            _encoder?.Dispose();
+            _decoder?.Dispose();
+            throw;
         }
     }
 
