@@ -15,7 +15,7 @@ using OpenCvSharp;
 /// planar image.</summary>
 public sealed class MobileSam : IDisposable
 {
-    private const int Size1024 = 1024;
+    private const int ImageSize = 1024;
 
     /// <summary>
     /// Per-channel mean and deviation in RGB order, on the 0-255 scale, because pixels are
@@ -72,7 +72,7 @@ public sealed class MobileSam : IDisposable
     public IPromptSegmenter Encode(Mat bgr)
     {
         // Aspect preserved, the longer side scaled to 1024.
-        double scale = Size1024 / (double)Math.Max(bgr.Width, bgr.Height);
+        double scale = ImageSize / (double)Math.Max(bgr.Width, bgr.Height);
         // Example: 1920x1080 gives scale 0.5333, so w=1024 and h=576.
         int w = (int)Math.Round(bgr.Width * scale), h = (int)Math.Round(bgr.Height * scale);
 
@@ -103,7 +103,7 @@ public sealed class MobileSam : IDisposable
         else                                                 // normalised, padded, planar
         {
             // Paint the resized area into the top-left of a zeroed 1024x1024 tensor.
-            input = new([1, 3, Size1024, Size1024]);
+            input = new([1, 3, ImageSize, ImageSize]);
             Cv2.Split(rgbFloat, out Mat[] channels);         // Split returns owned Mats
             Span<float> tensor = input.Buffer.Span;
             for (int c = 0; c < 3; c++)
@@ -116,7 +116,7 @@ public sealed class MobileSam : IDisposable
                 // Row y lands at stride 1024 in the tensor, not w. Everything right of w and below
                 // h stays zero as padding.
                 for (int y = 0; y < h; y++)
-                    plane.AsSpan(y * w, w).CopyTo(tensor.Slice(c * Size1024 * Size1024 + y * Size1024, w));
+                    plane.AsSpan(y * w, w).CopyTo(tensor.Slice(c * ImageSize * ImageSize + y * ImageSize, w));
             }
         }
 
@@ -201,7 +201,7 @@ public sealed class MobileSam : IDisposable
             {
                 // The mask covers the padded square: crop the part the image occupied, then scale it back
                 // to the image's own size.
-                double toMask = mw / (double)Size1024;
+                double toMask = mw / (double)ImageSize;
                 using var valid = new Mat(planeOwner, new Rect(0, 0,
                     Math.Min(mw, (int)Math.Round(_size.Width * _scale * toMask)),
                     Math.Min(mh, (int)Math.Round(_size.Height * _scale * toMask))));
