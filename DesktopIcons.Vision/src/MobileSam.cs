@@ -210,15 +210,15 @@ public sealed class MobileSam : IDisposable
             else
                 planeOwner.CopyTo(plane);
 
-            var binary0 = new Mat();
+            var binary = new Mat();
             // Values above zero count as mask and become 255. The result is then narrowed to
             // 8-bit.
-            Cv2.Threshold(plane, binary0, 0, 255, ThresholdTypes.Binary);
-            binary0.ConvertTo(binary0, MatType.CV_8U);
-            if (Cv2.CountNonZero(binary0) == 0)             // an empty mask can come with a high score -
-            { binary0.Dispose(); return null; }             // it is no answer at all
+            Cv2.Threshold(plane, binary, 0, 255, ThresholdTypes.Binary);
+            binary.ConvertTo(binary, MatType.CV_8U);
+            if (Cv2.CountNonZero(binary) == 0)             // an empty mask can come with a high score -
+            { binary.Dispose(); return null; }             // it is no answer at all
             // The caller owns and must dispose the returned Mat.
-            return (binary0, iouArr[best]);
+            return (binary, iouArr[best]);
         }
 
         /// <summary>
