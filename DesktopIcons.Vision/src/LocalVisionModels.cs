@@ -120,10 +120,10 @@ public sealed class LocalVisionModels(ModelStore? store = null) : IVisionModels,
             return Try("labels generate", () =>
             {
                 // The caption first.
-                var description = florence.Generate(image, "What does the image describe?", 40).Trim();
+                var description = florence.Generate(image, Florence2.Caption, 40).Trim();
 
                 // Object detection over the whole picture.
-                var regions = Florence2.ParseRegions(florence.Generate(image, "Locate the objects with category name in the image.", 256), bgr.Size());
+                var regions = Florence2.ParseRegions(florence.Generate(image, Florence2.ObjectDetection, 256), bgr.Size());
 
                 // Grounding, only when there are phrases to find.
                 var found = phrases.Count == 0
