@@ -51,13 +51,13 @@ public static class IconCategorizer
         // Only .lnk, .url and .exe count as launchable. Any other extension, or none at all
         // (GetExtension returns ""), is tried as a folder or document first.
         var extension = Path.GetExtension(icon.ParsingName);
-        var hasExtension = extension.Equals(".lnk", StringComparison.OrdinalIgnoreCase)
+        var launchable = extension.Equals(".lnk", StringComparison.OrdinalIgnoreCase)
                         || extension.Equals(".url", StringComparison.OrdinalIgnoreCase)
                         || extension.Equals(".exe", StringComparison.OrdinalIgnoreCase);
 
         // File type first, keyword second: a real folder is a folder, a document is a document.
         // Shortcuts and programs fall through to the keyword rules.
-        if (!hasExtension)
+        if (!launchable)
         {
             // A path that does not exist on disk fails both checks here and falls through to the
             // keyword rules.
@@ -88,7 +88,7 @@ public static class IconCategorizer
 
         // An item that is not launchable, is not found on disk, and matches no keyword still ends
         // up in Folders.
-        if (!hasExtension)
+        if (!launchable)
         {
             return IconCategory.Folders;
         }
