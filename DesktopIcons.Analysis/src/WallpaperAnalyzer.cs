@@ -324,13 +324,13 @@ public static class WallpaperAnalyzer
         // of 0.4 gives 0.62, and a median of 0.7 gives 0.85.
         var level = Math.Max(0.62, (double)values[values.Length / 2] + 0.15);
 
-        using var quiet = new Mat();
-        Cv2.Subtract(mean, level, quiet);
+        using var bright = new Mat();
+        Cv2.Subtract(mean, level, bright);
         // Multiplying by 4 means brightness 0.25 above the level adds a full 1 of clutter. Min at
         // 298 then caps the sum at 1.
-        quiet.ConvertTo(quiet, MatType.CV_32F, 4);
-        Cv2.Max(quiet, 0, quiet);
-        Cv2.Add(clutter, quiet, clutter);
+        bright.ConvertTo(bright, MatType.CV_32F, 4);
+        Cv2.Max(bright, 0, bright);
+        Cv2.Add(clutter, bright, clutter);
         Cv2.Min(clutter, 1, clutter);
         return clutter;
     }
