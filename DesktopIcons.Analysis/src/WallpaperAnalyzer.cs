@@ -327,7 +327,7 @@ public static class WallpaperAnalyzer
         using var bright = new Mat();
         Cv2.Subtract(mean, level, bright);
         // Multiplying by 4 means brightness 0.25 above the level adds a full 1 of clutter. Min at
-        // 298 then caps the sum at 1.
+        // the end then caps the sum at 1.
         bright.ConvertTo(bright, MatType.CV_32F, 4);
         Cv2.Max(bright, 0, bright);
         Cv2.Add(clutter, bright, clutter);
