@@ -450,11 +450,11 @@ public static class WallpaperAnalyzer
             if (Cv2.CountNonZero(ringMask) == 0) continue;
             // Lab from a float image has L in 0..100, so the distance is the plain Lab colour
             // difference. Under 4, the blob looks like its ring.
-            var rgbInPx = Cv2.Mean(lab, blob); var rgbOut = Cv2.Mean(lab, ringMask);
-            var rgbDist = Math.Sqrt(Math.Pow(rgbInPx.Val0 - rgbOut.Val0, 2) + Math.Pow(rgbInPx.Val1 - rgbOut.Val1, 2) + Math.Pow(rgbInPx.Val2 - rgbOut.Val2, 2));
+            var labIn = Cv2.Mean(lab, blob); var labOut = Cv2.Mean(lab, ringMask);
+            var deltaE = Math.Sqrt(Math.Pow(labIn.Val0 - labOut.Val0, 2) + Math.Pow(labIn.Val1 - labOut.Val1, 2) + Math.Pow(labIn.Val2 - labOut.Val2, 2));
             // The histogram distance is computed for the trace only, not for the decision.
-            if (Debug) Console.Error.WriteLine($"[depth] blob {i}: ΔE vs surroundings {rgbDist:F1}, colour-mix distance {ColourHistogramDistance(lab, blob, ringMask):F2}");
-            if (rgbDist >= 4) continue;
+            if (Debug) Console.Error.WriteLine($"[depth] blob {i}: ΔE vs surroundings {deltaE:F1}, colour-mix distance {ColourHistogramDistance(lab, blob, ringMask):F2}");
+            if (deltaE >= 4) continue;
             using var floodMask = new Mat();
             // Clears the blob plus two ring widths, so the blob's halo goes with it.
             Cv2.Dilate(around, floodMask, ringKernel);
