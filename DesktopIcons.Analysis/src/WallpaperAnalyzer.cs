@@ -71,7 +71,7 @@ public static class WallpaperAnalyzer
         // models can later confirm them as surfaces.
         o.Progress?.Invoke(AnalysisStage.Structure);
         using var structure = new Mat(work, MatType.CV_8UC1, Scalar.All(0));
-        var anchorPool = new List<(PathAnchor Anchor, bool Layered)>();
+        var anchorPool = new List<(PathAnchor Anchor, bool Closed)>();
         anchorPool.AddRange(DetectShelves(blurred, edges, scale, screen, metrics,
             minTiltDeg: 0, o.ShelfMaxTiltDeg, structure, win, "shelf").Select(a => (a, false)));
         using var tiltedStructure = new Mat(work, MatType.CV_8UC1, Scalar.All(0));
@@ -80,7 +80,7 @@ public static class WallpaperAnalyzer
         var tilted = o.Vision == null ? [] : DetectShelves(blurred, edges, scale, screen, metrics,
             o.ShelfMaxTiltDeg, o.PerspectiveMaxTiltDeg, tiltedStructure, win, "tilted");
         var arcCircles = new List<SceneCircle>();
-        // Arcs are marked Layered, which makes SplitRuns treat them as closed loops.
+        // Arcs are marked Closed, which makes SplitRuns treat them as closed loops.
         anchorPool.AddRange(DetectArcs(blurred, edges, scale, metrics, structure, win, arcCircles)
             .Select(a => (a, true)));
 
@@ -155,7 +155,7 @@ public static class WallpaperAnalyzer
 
             o.Progress?.Invoke(AnalysisStage.Anchors);
             scene.Notes.AddRange(notes);
-            foreach (var (anchor, layered) in anchorPool)
+            foreach (var (anchor, closed) in anchorPool)
             {
                 // A point is feasible only if its cell lies inside the work area, its mark is
                 // quiet enough and its cell is clear enough of the subject.
@@ -166,7 +166,7 @@ public static class WallpaperAnalyzer
                         && clutterField.Mean(MarkRect(p, anchor.Kind)) <= o.PathMaxClutter
                         && subjectField.Mean(r) <= o.PathMaxSubject;
                 }
-                var runs = SplitRuns(anchor.Points, closed: layered, Feasible, minLength: 2 * scene.Metrics.CellWidth);
+                var runs = SplitRuns(anchor.Points, closed: closed, Feasible, minLength: 2 * scene.Metrics.CellWidth);
                 if (Debug)
                 {
                     var middle = anchor.Points[anchor.Points.Count / 2];
