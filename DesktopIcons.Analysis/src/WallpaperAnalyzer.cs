@@ -754,9 +754,9 @@ public static class WallpaperAnalyzer
         var probabilistic = Cv2.HoughLinesP(edges, 1, Math.PI / 720, threshold: 50, minLineLength: minLength, maxLineGap: 10);
         // The lower bound applies only to tilted searches, and is strict there, so a tilted search
         // never returns a level line.
-        bool Unit(double slope) => Math.Abs(slope) <= maxSlope && (minTiltDeg <= 0 || Math.Abs(slope) > minSlope);
+        bool InTiltRange(double slope) => Math.Abs(slope) <= maxSlope && (minTiltDeg <= 0 || Math.Abs(slope) > minSlope);
         var segs = probabilistic
-            .Where(s => Math.Abs(s.P2.X - s.P1.X) > 0 && Unit((double)(s.P2.Y - s.P1.Y) / (s.P2.X - s.P1.X)))
+            .Where(s => Math.Abs(s.P2.X - s.P1.X) > 0 && InTiltRange((double)(s.P2.Y - s.P1.Y) / (s.P2.X - s.P1.X)))
             .Select(s => s.P1.X <= s.P2.X
                 ? new Seg(s.P1.X, s.P1.Y, s.P2.X, s.P2.Y)
                 : new Seg(s.P2.X, s.P2.Y, s.P1.X, s.P1.Y))
