@@ -251,8 +251,7 @@ public static class LayoutPlanner
             .ThenBy(s => s.col > cols / 2 ? -s.col : s.col).ThenBy(s => s.row).Select(s => s.c));
         // The set is rebuilt to include the second tier so the last tier lists each remaining slot
         // once.
-        var taken2 = new HashSet<Point2f>(order);
-        taken = taken2;
+        taken = new HashSet<Point2f>(order);
         order.AddRange(slots.Where(s => !taken.Contains(s.c)).OrderBy(s => s.subject).Select(s => s.c));
         var byPoint = slots.ToDictionary(s => s.c, s => s.subject);
         for (int i = 0; i < icons.Count; i++)
