@@ -149,7 +149,7 @@ public static class WallpaperAnalyzer
                 // Tilted lines also carry kind "shelf", so they are measured over the icon alone
                 // as well.
                 return kind == "shelf"
-                    ? new Rect2f(cell.X, cell.Y, cell.Width, (float)(metrics.IconTop + metrics.IconPixels))
+                    ? new Rect2f(cell.X, cell.Y, cell.Width, metrics.IconTop + metrics.IconPixels)
                     : cell;
             }
 
@@ -322,7 +322,7 @@ public static class WallpaperAnalyzer
         Array.Sort(values);
         // The threshold is the median local brightness plus 0.15, but never under 0.62. A median
         // of 0.4 gives 0.62, and a median of 0.7 gives 0.85.
-        var level = Math.Max(0.62, (double)values[values.Length / 2] + 0.15);
+        var level = Math.Max(0.62, values[values.Length / 2] + 0.15);
 
         using var bright = new Mat();
         Cv2.Subtract(mean, level, bright);
