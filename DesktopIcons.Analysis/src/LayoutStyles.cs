@@ -169,11 +169,11 @@ public static class LayoutStyles
         // Either tilt: leaning one way or the other. Use whichever nests clearly more cells;
         // otherwise the first tilt is kept.
         var lean = Rings(-24);
-        var flat = Rings(24);
-        int capLean = Cap(lean), capFlat = Cap(flat);
+        var counterLean = Rings(24);
+        int capLean = Cap(lean), capCounterLean = Cap(counterLean);
         // The second tilt wins only with more than 15% extra capacity; against 40 cells it needs
         // at least 47.
-        return capFlat > capLean * 1.15 ? flat : lean;
+        return capCounterLean > capLean * 1.15 ? counterLean : lean;
     }
 
     // ── Halo: concentric round rings hugging the planet / subject ──
