@@ -157,7 +157,7 @@ public static class LayoutStyles
                 capacity += Capacity(m, ring, taken);
                 if (ring.Count < 8) continue;
                 result.Add(new PathAnchor($"orbit-{k + 1}", "orbit", ring,
-                    1.0 - MaxSubject * k, $"orbit ring {k + 1} around the {f.What}",
+                    1.0 - 0.1 * k, $"orbit ring {k + 1} around the {f.What}",
                     Fill: PathFill.Spread));   // even pitch all round the ring
             }
             return result;
@@ -202,7 +202,7 @@ public static class LayoutStyles
             capacity += Capacity(m, pts, taken);
             if (pts.Count < 8) continue;
             result.Add(new PathAnchor($"halo-{k + 1}", "halo", pts,
-                1.0 - MaxSubject * k, $"ring {k + 1} around the {f.What}", Fill: PathFill.SpreadLoop));
+                1.0 - 0.1 * k, $"ring {k + 1} around the {f.What}", Fill: PathFill.SpreadLoop));
         }
         return result;
     }
