@@ -22,7 +22,7 @@ public sealed record PathAnchor(
     string Id,
     string Kind,                       // "shelf" | "arc"
     IReadOnlyList<Point2f> Points,     // open polyline, full-resolution screen pixels
-    double Score,                      // mean clutter along the path: lower is better
+    double Score,                      // how well the path suits icons: higher is better
     string Description,
     PathFill Fill = PathFill.Centre)
 {
