@@ -98,8 +98,8 @@ public static class CursorSet
         var tube = ThemeStyles.Vivid(fill, 76, 55);
         var shade = neon ? tube : punk ? new Rgb(14, 12, 12) : outline;
         SolidColorBrush fillBrush = new(neon ? Color.FromArgb(235, 14, 14, 22)
-            : IconRenderer.C(punk ? ThemeStyles.Vivid(fill, 66, 60) : fill));
-        SolidColorBrush lineBrush = new(IconRenderer.C(shade));
+            : IconRenderer.ToColor(punk ? ThemeStyles.Vivid(fill, 66, 60) : fill));
+        SolidColorBrush lineBrush = new(IconRenderer.ToColor(shade));
         Pen pen = new(lineBrush, neon ? 1.5 : punk ? 1.9 : 1.4)
         {
             LineJoin = PenLineJoin.Round, StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round
@@ -289,7 +289,7 @@ public static class CursorSet
             FlowDirection.LeftToRight,
             new Typeface(new System.Windows.Media.FontFamily("Segoe UI"), FontStyles.Normal,
                 FontWeights.Bold, FontStretches.Normal),
-            10, new SolidColorBrush(IconRenderer.C(ink)), 1);
+            10, new SolidColorBrush(IconRenderer.ToColor(ink)), 1);
         dc.DrawText(t, new Point(c.X - t.Width / 2, c.Y - t.Height / 2));
     }
 

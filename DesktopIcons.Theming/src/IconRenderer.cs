@@ -48,7 +48,7 @@ public static class IconRenderer
     /// <summary>
     /// The colour is always fully opaque.
     /// </summary>
-    internal static Color C(Rgb c) => Color.FromRgb(c.R, c.G, c.B);
+    internal static Color ToColor(Rgb c) => Color.FromRgb(c.R, c.G, c.B);
 }
 
 /// <summary>Packs PNG frames into a Windows icon file.</summary>
