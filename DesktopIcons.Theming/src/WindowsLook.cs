@@ -322,12 +322,12 @@ public static class WindowsLook
     private static void Refresh(bool cursors)
     {
         // SPI_SETCURSORS with SPIF_UPDATEINIFILE | SPIF_SENDCHANGE; see the constants below.
-        if (cursors) SystemParametersInfo(0x0057, 0, IntPtr.Zero, 0x0001 | 0x0002);
+        if (cursors) SystemParametersInfo(SPI_SETCURSORS, 0, IntPtr.Zero, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
         // WM_SETTINGCHANGE to HWND_BROADCAST with SMTO_ABORTIFHUNG and 2000 ms, so a hung window
         // does not hold this up indefinitely.
         foreach (var topic in new[] { "ImmersiveColorSet", "WindowsThemeElement" })
             SendMessageTimeout(
-                new IntPtr(0xFFFF), 0x001A, IntPtr.Zero, topic, 0x0002, 2000, out _);
+                HWND_BROADCAST, WM_SETTINGCHANGE, IntPtr.Zero, topic, SMTO_ABORTIFHUNG, 2000, out _);
     }
 
     [DllImport("user32.dll", SetLastError = true)]
@@ -338,7 +338,7 @@ public static class WindowsLook
         nint hWnd, uint msg, nint wParam, string lParam, uint flags, uint timeout, out nint result);
 
     /// <summary>
-    /// Meanings of the literals Refresh passes.
+    /// The Win32 values Refresh passes.
     /// </summary>
     private static readonly nint HWND_BROADCAST = new(0xFFFF);
     private const uint WM_SETTINGCHANGE = 0x001A;
