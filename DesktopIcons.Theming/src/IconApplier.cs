@@ -95,9 +95,9 @@ public sealed class IconApplier
                 {
                     Remember(item, t);
                     Directory.CreateDirectory(sharedSets);
-                    var icoP = Path.Combine(sharedSets, FileNameFor(item) + ".ico");
-                    File.WriteAllBytes(icoP, IconRenderer.RenderIco(t.Art, t.Tile, t.Glyph, t.Fx));
-                    sharedChanges.Add(new SharedShortcuts.Change(item.FilePath, icoP, 0));
+                    var sharedIco = Path.Combine(sharedSets, FileNameFor(item) + ".ico");
+                    File.WriteAllBytes(sharedIco, IconRenderer.RenderIco(t.Art, t.Tile, t.Glyph, t.Fx));
+                    sharedChanges.Add(new SharedShortcuts.Change(item.FilePath, sharedIco, 0));
                     sharedNames[item.FilePath] = item.Name;
                     continue;
                 }
@@ -490,9 +490,9 @@ public sealed class IconApplier
         if (parsingName.StartsWith("::", StringComparison.Ordinal)) return;
         // With SHCNF_PATHW the item is a pointer to a UTF-16 path. It is freed once the call
         // returns.
-        var pidl = Marshal.StringToHGlobalUni(parsingName);
-        try { SHChangeNotify((int)SHCNE_UPDATEITEM, SHCNF_PATHW, pidl, 0); }
-        finally { Marshal.FreeHGlobal(pidl); }
+        var path = Marshal.StringToHGlobalUni(parsingName);
+        try { SHChangeNotify(SHCNE_UPDATEITEM, SHCNF_PATHW, path, 0); }
+        finally { Marshal.FreeHGlobal(path); }
     }
 
     private const int SHCNE_UPDATEITEM = 0x00002000;
