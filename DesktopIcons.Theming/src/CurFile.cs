@@ -118,9 +118,9 @@ internal static class AniFile
 
             // The size counts the "fram" tag plus, for each frame, the 8-byte chunk header, its
             // data and one pad byte when the length is odd.
-            int fram = 4 + frames.Sum(f => 8 + f.Length + (f.Length & 1));
+            int listSize = 4 + frames.Sum(f => 8 + f.Length + (f.Length & 1));
             w.Write("LIST"u8);
-            w.Write(fram);
+            w.Write(listSize);
             w.Write("fram"u8);
             foreach (byte[] f in frames)
             {

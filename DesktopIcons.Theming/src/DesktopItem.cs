@@ -56,17 +56,17 @@ public sealed record DesktopItem(
         var ext = Path.GetExtension(p).ToLowerInvariant();
         if (ext == ".lnk" && File.Exists(p))
         {
-            var (target, icon2, idx) = ShellLink.Read(p);
-            return new(icon, ItemKind.Shortcut, p, target, null, icon2, idx, null, shared);
+            var (target, iconFile, idx) = ShellLink.Read(p);
+            return new(icon, ItemKind.Shortcut, p, target, null, iconFile, idx, null, shared);
         }
         if (ext == ".url" && File.Exists(p))
         {
             var e = UrlFile.Read(p);
             e.TryGetValue("URL", out var url);
-            e.TryGetValue("IconFile", out var icon2);
+            e.TryGetValue("IconFile", out var iconFile);
             // A missing or non-numeric IconIndex falls back to 0.
             var idx = e.TryGetValue("IconIndex", out var raw) && int.TryParse(raw, out var i) ? i : 0;
-            return new(icon, ItemKind.WebShortcut, p, null, url, icon2 ?? "", idx, null, shared);
+            return new(icon, ItemKind.WebShortcut, p, null, url, iconFile ?? "", idx, null, shared);
         }
         // Anything else, including a path that no longer exists, is a File targeting itself.
         return new(icon, ItemKind.File, p, p, null, "", 0, null, shared);
