@@ -221,19 +221,16 @@ public static class DesktopTheme
     public static string BuildThemeFile(ThemePlan plan, ThemeChoices choices,
         IReadOnlyDictionary<CursorRole, string> cursors)
     {
-        var name = plan.Name;
         // The theme names the installed copy rather than the plan's path, which may be temporary
         // or later moved.
         var wallpaper = StableWallpaper(plan.Wallpaper);
-        var fit = plan.Fit;
-        var palette = plan.StyledPalette;
         var options = new ThemeOptions { Accent = choices.Accent, Mode = choices.Mode ? plan.Mode : null };
         options.Cursors = cursors;
         // Start from the theme Windows currently has, so what this doesn't own survives.
         var currentThemePath = ThemeFile.CurrentThemePath();
         // With no current theme, Build gets null and starts from nothing.
         string current = currentThemePath is null ? null : File.ReadAllText(currentThemePath);
-        return ThemeFile.Build(name, wallpaper, fit, palette, options, current);
+        return ThemeFile.Build(plan.Name, wallpaper, plan.Fit, plan.StyledPalette, options, current);
     }
 
     /// <summary>

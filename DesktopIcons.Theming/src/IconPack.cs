@@ -118,8 +118,7 @@ public sealed partial class IconPack
         store ??= new();
         info ??= IconPackCatalog.SimpleIcons;
         if (!store.IsInstalled(info)) return null;
-        var folder = store.FolderOf(info);
-        return new(folder);
+        return new(store.FolderOf(info));
     }
 
     /// <summary>A pack in an explicit folder (tests and imports).</summary>
