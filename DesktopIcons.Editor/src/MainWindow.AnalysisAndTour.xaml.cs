@@ -467,7 +467,7 @@ public partial class MainWindow : Window
 
         TourLayer.Visibility = Visibility.Visible;
         Motion.Set(TourLayer, OpacityProperty, 0);
-        Motion.Fade(TourLayer, 1, GalleryCardMin);
+        Motion.Fade(TourLayer, 1, 250);
         ShowTourStop();
         TourNext.Focus();
     }
@@ -631,24 +631,24 @@ public partial class MainWindow : Window
             double centreX = Math.Clamp(s.X + s.Width / 2 - cardWidth / 2, 12, width - cardWidth - 12);
             // A card taller than the layer allows keeps the 12 px top margin.
             double centreY = Math.Clamp(s.Y + s.Height / 2 - cardHeight / 2, 12, Math.Max(12, height - cardHeight - 12));
-            if (s.Bottom + GalleryGap + cardHeight <= height - 12)
+            if (s.Bottom + 14 + cardHeight <= height - 12)
             {
                 x = centreX;
-                y = s.Bottom + GalleryGap;
+                y = s.Bottom + 14;
             }
-            else if (s.Top - GalleryGap - cardHeight >= 12)
+            else if (s.Top - 14 - cardHeight >= 12)
             {
                 x = centreX;
-                y = s.Top - GalleryGap - cardHeight;
+                y = s.Top - 14 - cardHeight;
             }
-            else if (s.Left - GalleryGap - cardWidth >= 12)
+            else if (s.Left - 14 - cardWidth >= 12)
             {
-                x = s.Left - GalleryGap - cardWidth;
+                x = s.Left - 14 - cardWidth;
                 y = centreY;
             }
-            else if (s.Right + GalleryGap + cardWidth <= width - 12)
+            else if (s.Right + 14 + cardWidth <= width - 12)
             {
-                x = s.Right + GalleryGap;
+                x = s.Right + 14;
                 y = centreY;
             }
             else

@@ -203,7 +203,7 @@ public partial class MainWindow : System.Windows.Window
     {
         _toastTimer.Stop();
         Motion.Fade(ToastCard, 0, 300);
-        Motion.To(ToastCard.RenderTransform, TranslateTransform.YProperty, GalleryGap, 300);
+        Motion.To(ToastCard.RenderTransform, TranslateTransform.YProperty, 14, 300);
     }
 
     // Dialog shown through the card; resolves when the user clicks a button.

@@ -157,7 +157,7 @@ public partial class MainWindow : Window
             var tab = new RadioButton
             {
                 Content = group, FontFamily = (System.Windows.Media.FontFamily)FindResource("HudFont"),
-                FontSize = GalleryGap, GroupName = "GalleryGroup", Tag = group, Style = (Style)FindResource("Segment"),
+                FontSize = 14, GroupName = "GalleryGroup", Tag = group, Style = (Style)FindResource("Segment"),
                 Margin = new Thickness(0, 0, 6, 0),
             };
             tab.Checked += (_, _) => ShowGalleryGroup(group);

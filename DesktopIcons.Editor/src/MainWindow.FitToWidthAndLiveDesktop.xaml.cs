@@ -173,11 +173,11 @@ namespace DesktopIcons.Editor
                 // throws here.
                 var lift = (System.Windows.Media.TranslateTransform)IntroCard.RenderTransform;
                 // The card starts 18 units low and rises as it fades in, both after the same
-                // GalleryCardMin delay.
+                // 250 ms delay.
                 Motion.Set(lift, System.Windows.Media.TranslateTransform.YProperty, 18);
-                Motion.To(lift, System.Windows.Media.TranslateTransform.YProperty, 0, 500, delayMs: GalleryCardMin, ease: Motion.Pop);
+                Motion.To(lift, System.Windows.Media.TranslateTransform.YProperty, 0, 500, delayMs: 250, ease: Motion.Pop);
                 Motion.Set(IntroCard, OpacityProperty, 0);
-                Motion.Fade(IntroCard, 1, 350, delayMs: GalleryCardMin);
+                Motion.Fade(IntroCard, 1, 350, delayMs: 250);
             }
             else if (IntroCard.Visibility == Visibility.Visible)
             {

@@ -104,8 +104,8 @@ public partial class MainWindow : System.Windows.Window
         foreach (var stage in _stages) stage.State = StageState.Done;
         // The 450 ms pause keeps the all-done state on screen before the card leaves.
         await Motion.Wait(450);
-        Motion.Fade(ProgressCard, 0, GalleryCardMin);
-        Motion.To(ProgressCard.RenderTransform, TranslateTransform.YProperty, -12, GalleryCardMin);
+        Motion.Fade(ProgressCard, 0, 250);
+        Motion.To(ProgressCard.RenderTransform, TranslateTransform.YProperty, -12, 250);
         Motion.Fade(ScanBeam, 0, 300);
         Motion.Fade(ScanDim, 0, 500);
         // This waits for the 300 ms beam fade before clearing its animation. X then drops back to
@@ -191,7 +191,7 @@ public partial class MainWindow : System.Windows.Window
         PlaceIcons(true, animate: false);
         Motion.Fade(IconLayer, 1, 350, 150);
         await Motion.Wait(900);
-        PlaceIcons(false, stagger: GalleryGap);
+        PlaceIcons(false, stagger: 14);
         var plan = _plan!;
         var count = plan.Placements.Count;
         var complete = count == _icons.Count;
