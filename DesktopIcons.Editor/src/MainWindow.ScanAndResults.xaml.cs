@@ -32,12 +32,12 @@ public partial class MainWindow : System.Windows.Window
         Motion.Fade(SubjectImage, 0, 200);
         Motion.Fade(AnchorLayer, 0, 200);
         Motion.Fade(ScanDim, 1, 400);
-        var width = ((FrameworkElement)Stage).Width;
+        var width = Stage.Width;
         // The beam is a quarter of the stage wide, and the animation runs from -bandWidth to
         // width. That way it starts fully off the left edge and ends fully off the right. On a
         // 1000-wide stage the band is 240 and X runs from -240 to 1000.
         var bandWidth = width * 0.24;
-        ScanBeam.Width = bandWidth; ScanBeam.Height = ((FrameworkElement)Stage).Height;
+        ScanBeam.Width = bandWidth; ScanBeam.Height = Stage.Height;
         var core = WpfColor.FromArgb(0, 0x60, 0xCD, 0xFF);
         // An angle of 0 makes the gradient horizontal. It is transparent on the left and brightest
         // just before the right edge, so the leading edge of the moving beam glows.
