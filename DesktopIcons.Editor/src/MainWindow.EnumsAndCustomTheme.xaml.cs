@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     private enum ToastKind { Info, Success, Warning, Error }
 
     /// <summary>Pushes a theme into every control that depends on it, then refreshes the plan's accent.</summary>
-    private async Task ApplyTheme(CustomTheme? theme)
+    private async Task SetCustomThemeAsync(CustomTheme? theme)
     {
         _customTheme = theme;
         // Drop tweaks so the theme's own accent and mode apply; the untagged radio is the

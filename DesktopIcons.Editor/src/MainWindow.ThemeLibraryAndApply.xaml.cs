@@ -41,7 +41,7 @@ public partial class MainWindow
         // Null means no saved theme, so the suggested icons are shown again.
         if (theme is null)
         {
-            await ApplyTheme(null);
+            await SetCustomThemeAsync(null);
             // A saved theme's own picture may have become the base plan; the wallpaper's colours
             // come from the analysed picture, so that picture is read again.
             var (picture, fit) = _imageOverride is { } preview ? (preview, default) : CurrentWallpaper();
