@@ -37,7 +37,7 @@ namespace DesktopIcons.Editor
 
             try
             {
-                var (basePlan, plan, art, frames) = await OnSta(() =>
+                var (basePlan, plan, art, cursors) = await OnSta(() =>
                 {
                     var palette = WallpaperPalette.FromFile(path);
                     var foundation = DesktopTheme.Prepare(icons!, path, fit, palette, pack, _applier, style);
@@ -48,12 +48,12 @@ namespace DesktopIcons.Editor
                         ? DesktopTheme.WithEffects(foundation, fx)            // nothing to recolour: reuse the art already rendered
                         : DesktopTheme.Recolor(foundation, effective, style, _applier, fx);
                     // Art is rendered on the same STA thread as the theme.
-                    var (images, imageFrames) = RenderThemeArt(result, pixels);
-                    return (foundation, result, images, imageFrames);
+                    var (images, cursorFaces) = RenderThemeArt(result, pixels);
+                    return (foundation, result, images, cursorFaces);
                 });
 
                 _basePlan = basePlan;   // the theme worth starting from, before any customising
-                ShowThemePlan(plan, art, frames, animateSwatches: true);
+                ShowThemePlan(plan, art, cursors, animateSwatches: true);
                 ShowAccentChoices();
             }
             catch (System.Exception ex) { ThemeSummary.Text = "Couldn't build a theme: " + ex.Message; }
@@ -101,19 +101,19 @@ namespace DesktopIcons.Editor
 
             try
             {
-                var (plan, art, frames) = await OnSta(() =>
+                var (plan, art, cursors) = await OnSta(() =>
                 {
                     // A pure style change restyles the foundation instead of recolouring it
                     var result = ReferenceEquals(palette, basePlan.Palette)
                         ? DesktopTheme.WithEffects(DesktopTheme.Restyle(basePlan, style), fx)
                         : DesktopTheme.Recolor(basePlan, palette, style, _applier, fx);
-                    var (art, frames) = RenderThemeArt(result, pixels);
-                    return (result, art, frames);
+                    var (art, cursors) = RenderThemeArt(result, pixels);
+                    return (result, art, cursors);
                 });
 
                 if (style == _themeStyle && fx == _effects && _basePlan == basePlan)   // ignore results superseded mid-render
                 {
-                    ShowThemePlan(plan, art, frames, animateSwatches: false);
+                    ShowThemePlan(plan, art, cursors, animateSwatches: false);
                 }
             }
             catch (System.Exception ex) { Toast("Couldn't redraw the theme: " + ex.Message, ToastKind.Error); }
