@@ -29,16 +29,16 @@ public partial class MainWindow : Window
         // Arrow keys step a fiftieth of the range and page keys a tenth, whatever the units.
         var slider = new Slider { Minimum = min, Maximum = max, VerticalAlignment = VerticalAlignment.Center, IsMoveToPointEnabled = true, SmallChange = (max - min) / 50, LargeChange = (max - min) / 10 };
         if (tick > 0) { slider.TickFrequency = tick; slider.IsSnapToTickEnabled = true; }
-        var value = new TextBlock { Width = 44, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Style = (Style)FindResource("Caption") };
+        var readout = new TextBlock { Width = 44, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Style = (Style)FindResource("Caption") };
         // This also fires while the controls are being synced; ChangeEffects ignores that, and
         // only the readout updates.
-        slider.ValueChanged += (_, e) => { value.Text = format(e.NewValue); ChangeEffects(fx => set(fx, e.NewValue)); };
+        slider.ValueChanged += (_, e) => { readout.Text = format(e.NewValue); ChangeEffects(fx => set(fx, e.NewValue)); };
         // The readout is set here too because setting the same value raises no ValueChanged; it
         // reads slider.Value so a snapped value is what shows.
-        _effectSyncs.Add(e => { slider.Value = get(e); value.Text = format(slider.Value); });
+        _effectSyncs.Add(e => { slider.Value = get(e); readout.Text = format(slider.Value); });
         var box = new DockPanel();
-        DockPanel.SetDock(value, Dock.Right);
-        box.Children.Add(value);
+        DockPanel.SetDock(readout, Dock.Right);
+        box.Children.Add(readout);
         box.Children.Add(slider);
         Row(label, box, tip);
     }
