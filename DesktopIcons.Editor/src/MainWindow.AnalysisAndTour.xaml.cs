@@ -28,7 +28,7 @@ namespace DesktopIcons.Editor;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Holds at most four at a time.
+    /// One per effects row: each sets its control from the effects in use.
     /// </summary>
     private readonly List<Action<IconEffects>> _effectSyncs = new();
     private readonly List<GalleryCard> _galleryCards = new();
