@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         }
 
         // The source and sort choices, filled in without starting a search.
-        _galleryRestoring = true;
+        _quietGallery = true;
         // _galleryBuilt is already true here, so only this flag keeps these selections from
         // starting a search.
         GallerySource.Items.Add("All sources");
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         GallerySort.Items.Add("Best fit for my icons");
         GallerySort.Items.Add("As found");
         GallerySort.SelectedIndex = 0;
-        _galleryRestoring = false;
+        _quietGallery = false;
     }
 
     // The names of one kind of subject, each with the places it may be found.
@@ -191,12 +191,12 @@ public partial class MainWindow : Window
             };
             pill.Checked += (_, _) =>
             {
-                if (_galleryRestoring) return;
-                _galleryRestoring = true;
+                if (_quietGallery) return;
+                _quietGallery = true;
                 // Typed words are dropped because RunGallerySearch searches by text whenever there
                 // is any.
                 GallerySearch.Text = "";
-                _galleryRestoring = false;
+                _quietGallery = false;
                 RunGallerySearch();
             };
             GalleryCategories.Children.Add(pill);
@@ -226,9 +226,9 @@ public partial class MainWindow : Window
     {
         // Blank words do nothing and leave the chosen subject in place.
         if (GallerySearch.Text.Trim().Length == 0) return;
-        _galleryRestoring = true;
+        _quietGallery = true;
         foreach (var b in GalleryCategories.Children.OfType<RadioButton>()) b.IsChecked = false;
-        _galleryRestoring = false;
+        _quietGallery = false;
         RunGallerySearch();
     }
 
@@ -236,12 +236,12 @@ public partial class MainWindow : Window
     {
         // Changing the source searches again; changing the sort below only rearranges cards
         // already loaded.
-        if (!_galleryRestoring && _galleryBuilt) RunGallerySearch();
+        if (!_quietGallery && _galleryBuilt) RunGallerySearch();
     }
 
     private void GallerySort_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (!_galleryRestoring && _galleryBuilt) ArrangeGalleryCards();
+        if (!_quietGallery && _galleryBuilt) ArrangeGalleryCards();
     }
 
     private bool SortByFit => GallerySort.SelectedIndex == 0;

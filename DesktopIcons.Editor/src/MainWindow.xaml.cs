@@ -89,7 +89,7 @@ public partial class MainWindow : Window
 
     private bool _galleryBuilt;
 
-    private bool _galleryRestoring;
+    private bool _quietGallery;
 
     private DispatcherTimerLite? _resortTimer;
 
